@@ -197,6 +197,6 @@ public partial class ActivatePremiumWindow : Window
     /// Backslashes must be doubled before quotes are escaped, or the added backslashes would be
     /// doubled too. For example, a"b becomes a\"b.
     /// </summary>
-    private static string EscapeJson(string s) =>
+    internal static string EscapeJson(string s) =>
         s.Replace("\\", "\\\\").Replace("\"", "\\\"");
 }

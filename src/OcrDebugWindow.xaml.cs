@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using OpenCvSharp;
+using Window = System.Windows.Window;
 
 namespace WWMTool;
 

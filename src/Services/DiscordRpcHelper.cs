@@ -14,9 +14,9 @@ public static class DiscordRpcHelper
 
     /// <summary>
     /// Fetch the currently logged-in Discord user via local Discord RPC.
-    /// Discord must be running. Returns (userId, username) or null.
+    /// Discord must be running. Returns (DiscordId, DisplayName) or null.
     /// </summary>
-    public static async Task<(string userId, string username)?> GetLocalUserAsync(CancellationToken ct = default)
+    public static async Task<(string DiscordId, string DisplayName)?> GetLocalUserAsync(CancellationToken ct = default)
     {
         // Tries pipe suffixes 0 through 9 in order; the first pipe whose reply carries a user id
         // wins.

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using OpenCvSharp;
 using Tesseract;
@@ -279,7 +280,7 @@ public sealed class ScoreboardAnalyzer
         // Roles can exist on rows without content, so these rows are not limited to the OCR'd
         // ones. Priority here is provisional: dedup keeps the first of each name (ignoring case)
         // and renumbers by Y.
-        foreach (var row in rows.Where(r => r.Role != PlayerRole.None))
+        foreach (var row in rows.Where(r => r.Role != PlayerRole.Unknown))
         {
             string name = row.Name;
             // The fallback includes the row number, for example "Row3_Healer" for index 2. Unnamed
@@ -313,7 +314,7 @@ public sealed class ScoreboardAnalyzer
         ocrSb.AppendLine("OCR Results (all rows with content):");
         foreach (var row in contentRows)
         {
-            string roleTag = row.Role != PlayerRole.None ? $" [{row.Role.ToString().ToUpper()}]" : "";
+            string roleTag = row.Role != PlayerRole.Unknown ? $" [{row.Role.ToString().ToUpper()}]" : "";
             ocrSb.AppendLine($"  Row {row.Index}: \"{row.Name}\"{roleTag}");
         }
 
@@ -621,14 +622,14 @@ public sealed class ScoreboardAnalyzer
                 else if (row.Role == PlayerRole.Dps) bc = new Scalar(255, 100, 100);
                 // The badge box is drawn only for rows with a role. Rows without one keep the grey
                 // label colour.
-                if (row.Role != PlayerRole.None) Cv2.Rectangle(mat, row.BadgeRect, bc, 2);
+                if (row.Role != PlayerRole.Unknown) Cv2.Rectangle(mat, row.BadgeRect, bc, 2);
                 // Name body: cyan if content, cyan dim if empty
                 Scalar nc = row.HasContent ? new Scalar(0, 255, 255) : new Scalar(0, 80, 80);
                 Cv2.Rectangle(mat, row.NameRect, nc, 1);
                 // Row info: brightness + name + role — placed right after name strip
                 string info = $"R{row.Index} b={row.NameBrightness:F0}" +
                     (row.HasContent ? " \"" + row.Name + "\"" : " (empty)") +
-                    (row.Role != PlayerRole.None ? $" {row.Role}" : "");
+                    (row.Role != PlayerRole.Unknown ? $" {row.Role}" : "");
                 Cv2.PutText(mat, info,
                     new Point(row.NameRect.Right + 5, row.CenterY + 5),
                     HersheyFonts.HersheySimplex, 0.4, bc);
@@ -663,14 +664,14 @@ public sealed class ScoreboardAnalyzer
                 if (row.Role == PlayerRole.Healer) bc = new Scalar(0, 255, 0);
                 else if (row.Role == PlayerRole.Tank) bc = new Scalar(0, 140, 255);
                 else if (row.Role == PlayerRole.Dps) bc = new Scalar(255, 100, 100);
-                if (row.Role != PlayerRole.None) Cv2.Rectangle(overlay, row.BadgeRect, bc, 2);
+                if (row.Role != PlayerRole.Unknown) Cv2.Rectangle(overlay, row.BadgeRect, bc, 2);
                 // Name body: cyan if content, cyan dim if empty
                 Scalar nc = row.HasContent ? new Scalar(0, 255, 255) : new Scalar(0, 80, 80);
                 Cv2.Rectangle(overlay, row.NameRect, nc, 1);
                 // Row info: brightness + name + role
                 string info = $"R{row.Index} b={row.NameBrightness:F0}" +
                     (row.HasContent ? " \"" + row.Name + "\"" : " (empty)") +
-                    (row.Role != PlayerRole.None ? $" {row.Role}" : "");
+                    (row.Role != PlayerRole.Unknown ? $" {row.Role}" : "");
                 Cv2.PutText(overlay, info,
                     new Point(row.NameRect.Right + 5, row.CenterY + 5),
                     HersheyFonts.HersheySimplex, 0.4, bc);
