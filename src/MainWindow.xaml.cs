@@ -114,9 +114,7 @@ public partial class MainWindow : Window
                 _settingsService.Save(_settings);
             }
         }
-        catch
-        {
-        }
+        catch { }
         PremiumText.Text = _settings.IsPremiumActive ? "Premium" : "Free";
     }
 
@@ -161,9 +159,7 @@ public partial class MainWindow : Window
             await StopTimerAsync();
             await _sync.DisconnectAsync();
         }
-        catch
-        {
-        }
+        catch { }
         _timerScanner.Dispose();
         _settings.OverlayWidth = ActualWidth;
         _settings.OverlayHeight = ActualHeight;
@@ -454,9 +450,7 @@ public partial class MainWindow : Window
             {
                 await Task.Delay(1000, token);
             }
-            catch (OperationCanceledException)
-            {
-            }
+            catch (OperationCanceledException) { }
         }
     }
 
