@@ -297,11 +297,7 @@ public partial class MainWindow : Window
                 break;
             case "roomshutdown":
                 RoomMessageText.Text = message.Message;
-                Run(async () =>
-                {
-                    await _sync.DisconnectAsync();
-                    ShowConnection();
-                });
+                Run(_sync.DisconnectAsync);
                 break;
             case "sessionstart":
                 RoomMessageText.Text = $"{message.Sender} started a match.";
