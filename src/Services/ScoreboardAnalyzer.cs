@@ -102,7 +102,7 @@ public sealed class ScoreboardAnalyzer
             // Icon rows: same X center, rows ~1.5 banners below
             iconCX = bannerLeft + (int)(bW * 0.055);
 
-            nameX  = bannerLeft + (int)(bW * 1.058);
+            nameX  = bannerLeft + (int)(bW * 0.058);
             // Portrait crop exactly covers the icon region
             portHW = Math.Max(10, (int)(bW * 0.07));
             portHH = Math.Max(14, (int)(bW * 0.15));

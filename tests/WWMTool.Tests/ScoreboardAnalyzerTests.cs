@@ -42,6 +42,22 @@ public class ScoreboardAnalyzerTests
     }
 
     [Fact]
+    public void ReadsTheNameBelowTheIconWhenTheBannerIsFound()
+    {
+        // A 600 px banner at x=170 with the Enemy tab lit puts the icons at x=202 and the first
+        // row's centre at y=574, with its name strip 14 to 54 px below that centre.
+        using var frame = new Mat(1080, 1920, MatType.CV_8UC3, new Scalar(30, 30, 30));
+        Cv2.Rectangle(frame, new Rect(170, 250, 600, 21), new Scalar(160, 100, 60), -1);
+        Cv2.Rectangle(frame, new Rect(700, 150, 200, 40), new Scalar(0, 140, 255), -1);
+        Cv2.Rectangle(frame, new Rect(172, 554, 26, 30), new Scalar(100, 200, 100), -1);
+        Cv2.PutText(frame, "Lotus", new Point(220, 618), HersheyFonts.HersheySimplex, 0.9, Scalar.White, 2);
+
+        var result = new ScoreboardAnalyzer().AnalyzeFrame(frame, Tessdata, "eng", true, "");
+
+        Assert.Equal("[Enemy] H: Lotus", result.ChatReadyText);
+    }
+
+    [Fact]
     public void ReportsWhyNothingWasRead()
     {
         var analyzer = new ScoreboardAnalyzer();
