@@ -107,6 +107,8 @@ public sealed class SyncClient
         if (_socket is null) return;
         try
         {
+            // A relay that has stopped answering would never send its close reply.
+            _cts?.CancelAfter(TimeSpan.FromSeconds(5));
             if (_socket.State == WebSocketState.Open)
                 await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "disconnect", _cts?.Token ?? CancellationToken.None);
         }
@@ -324,7 +326,9 @@ public sealed class SyncClient
         while (!_intentionalDisconnect)
         {
             await Task.Delay(TimeSpan.FromSeconds(delays[Math.Min(attempt, delays.Length - 1)]));
-            if (_intentionalDisconnect || _lastUrl is null) return;
+            // A link opened by ConnectAsync meanwhile, such as a switch to another room, is kept.
+            if (_intentionalDisconnect || _lastUrl is null
+                || _socket?.State is WebSocketState.Open or WebSocketState.Connecting) return;
             try
             {
                 // Clears any socket left over from an earlier failed attempt before a new one is

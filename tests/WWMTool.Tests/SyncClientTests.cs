@@ -90,6 +90,23 @@ public class SyncClientTests : IDisposable
     }
 
     [Fact]
+    public async Task SwitchingRoomsWhileConnectedStaysInTheNewRoom()
+    {
+        var (client, _) = await JoinAsync("r1");
+        var reconnected = false;
+        client.Reconnected += (_, _) => reconnected = true;
+        var (_, listener) = await JoinAsync("r2");
+
+        await client.ConnectAsync($"ws://127.0.0.1:{_port}/ws?room=r2");
+        // Past the first reconnect attempt, which would come two seconds after the old link ended.
+        await Task.Delay(3000);
+        await client.PublishBroadcastAsync("Ann", "here");
+
+        Assert.Equal("here", (await listener.NextAsync("broadcast")).BroadcastText);
+        Assert.False(reconnected);
+    }
+
+    [Fact]
     public async Task AfterTheRelayComesBackTheRoomHearsTheSessionAgain()
     {
         var (client, _) = await JoinAsync("r1");
