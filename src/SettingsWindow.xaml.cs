@@ -130,6 +130,12 @@ namespace WWMTool
                 return;
             }
 
+            if (!timerCtrl && !timerAlt && !timerShift)
+            {
+                MessageBox.Show(this, "Timer hotkey needs at least one modifier (Ctrl/Alt/Shift).", "Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
             // The slider value is truncated, so 57.9 is stored as 57.
             ResultSettings = new AppSettings
             {
