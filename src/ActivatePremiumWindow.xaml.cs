@@ -171,7 +171,7 @@ public partial class ActivatePremiumWindow : Window
                 StatusText.Foreground = Brush("#F87171");
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException ex) when (ex.InnerException is not TimeoutException)
         {
             StatusText.Text = "Discord connection timed out. Is Discord running?";
             StatusText.Foreground = Brush("#F87171");
