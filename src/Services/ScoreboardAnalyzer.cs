@@ -120,26 +120,24 @@ public sealed class ScoreboardAnalyzer
         else
         {
             // Hardcoded fallback (Known locations when banner is missing)
-            iconCX = (int)(205.0 * scaleX);   // Center X (205)
-            row0CY = (int)(306.0 * scaleY);   // Center Y of first row (306)
-            step   = (int)(91.0 * scaleY);    // Distance between rows (91)
-            portHW = (int)(26.0 * scaleX);    // Half-width (26)
-            portHH = (int)(30.0 * scaleY);    // Half-height (30)
-            nameX  = (int)(240.0 * scaleX);   // Left X (240)
-            nameW  = (int)(300.0 * scaleX);   // 540 - 240 = 300
-            nameHH = (int)(26.0 * scaleY);    // Half-height (26)
+            iconCX = (int)(RefPortraitCx * scaleX);   // Center X
+            row0CY = (int)(RefFirstRowY * scaleY);    // Center Y of first row
+            step   = (int)(RefRowStepY * scaleY);     // Distance between rows
+            portHW = (int)(RefPortraitHW * scaleX);   // Half-width
+            portHH = (int)(RefPortraitHH * scaleY);   // Half-height
+            nameX  = (int)(RefNameX * scaleX);        // Left X
+            nameW  = (int)(RefNameW * scaleX);        // Width
+            nameHH = (int)(RefNameHH * scaleY);       // Half-height
         }
 
         // ── 3. Define per-row regions ──
-        const int numRows = 8; // Analyze all 8 rows on the board
-
-        var rows = new RowInfo[numRows];
-        for (int r = 0; r < numRows; r++)
+        var rows = new RowInfo[NumRows];
+        for (int r = 0; r < NumRows; r++)
         {
             int centerY = row0CY + r * step;
 
             // Portrait region — half-height capped at 30px (ref)
-            int portHH_final = Math.Min(portHH, (int)(30 * scaleY));
+            int portHH_final = Math.Min(portHH, (int)(RefPortraitHH * scaleY));
             int portTop = centerY - portHH_final;
             var portrait = new Rect(iconCX - portHW, portTop,
                 portHW * 2, portHH_final * 2);
@@ -149,8 +147,7 @@ public sealed class ScoreboardAnalyzer
             int bSize = Math.Max(14, (int)(0.8 * (portHW * 2)));
             // The badge top is aligned with the portrait top, so the badge covers the upper part
             // of the portrait. Its side is at least 14px.
-            int badgeY = portTop;
-            var badge = new Rect(iconCX - bSize / 2, badgeY, bSize, bSize);
+            var badge = new Rect(iconCX - bSize / 2, portTop, bSize, bSize);
 
             // Thin name strip right below the portrait (4px separation)
             int nameCY = portTop + portHH_final * 2 + 4;
@@ -188,8 +185,7 @@ public sealed class ScoreboardAnalyzer
 
         foreach (var row in rows)
         {
-            var r = row.NameRect;
-            using var nameRoi = new Mat(gray, r);
+            using var nameRoi = new Mat(gray, row.NameRect);
             row.NameBrightness = Cv2.Mean(nameRoi).Val0;
             // This is the mean grey level (0–255) of the name strip. A strip at 10 or below counts
             // as an empty slot and is not OCR'd.
@@ -239,7 +235,6 @@ public sealed class ScoreboardAnalyzer
         // debug files are still produced.
         if (contentRows.Length == 0)
         {
-            string rowDiagNone = log.ToString();
             string frameInfo = found
                 ? $"{fw}x{fh}  Banner: H={bannerBot - bannerTop + 1} W={bannerRight - bannerLeft}  {DateTime.Now:HH:mm:ss}"
                 : $"{fw}x{fh}  Scale: {scaleX:F3}x{scaleY:F3}  {DateTime.Now:HH:mm:ss}";
@@ -247,7 +242,7 @@ public sealed class ScoreboardAnalyzer
             BuildAnnotatedFrame(screenshot, rows);
             SaveDebug(screenshot, rows, log);
             return MakeResult([], enemySide, "No scoreboard content detected.",
-                rowDiagNone, "No content rows to OCR.", frameInfo);
+                log.ToString(), "No content rows to OCR.", frameInfo);
         }
 
         // ── 5. OCR ──
