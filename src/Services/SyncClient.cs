@@ -69,7 +69,7 @@ public sealed class SyncClient
         using var connectTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token, connectTimeout.Token);
         await _socket.ConnectAsync(new Uri(url), linked.Token);
-        _ = Task.Run(() => ReceiveLoopAsync(_socket, _cts.Token)!);
+        _ = Task.Run(() => ReceiveLoopAsync(_socket, _cts.Token));
 
         // Give the server a moment before we ask for the current peer count.
         await Task.Delay(500);
@@ -267,10 +267,10 @@ public sealed class SyncClient
         var payload = JsonSerializer.Serialize(new
         {
             type           = "timers",
-            jungleText     = timerState.ShowJungleTimer ? timerState.JungleTimerText : (string?)null,
-            jungleColor    = timerState.ShowJungleTimer ? timerState.JungleColor       : (string?)null,
-            bossText       = timerState.ShowBossTimer    ? timerState.BossTimerText    : (string?)null,
-            halftimeText   = timerState.ShowHalftimeTimer ? timerState.HalftimeTimerText : (string?)null,
+            jungleText     = timerState.ShowJungleTimer ? timerState.JungleTimerText : null,
+            jungleColor    = timerState.ShowJungleTimer ? timerState.JungleColor       : null,
+            bossText       = timerState.ShowBossTimer    ? timerState.BossTimerText    : null,
+            halftimeText   = timerState.ShowHalftimeTimer ? timerState.HalftimeTimerText : null,
             playBossSound  = timerState.PlayBossSound,
         }, _jsonOptions);
         var buffer = Encoding.UTF8.GetBytes(payload);
@@ -340,7 +340,7 @@ public sealed class SyncClient
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
                 using var linked  = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token, timeout.Token);
                 await _socket.ConnectAsync(new Uri(_lastUrl), linked.Token);
-                _ = Task.Run(() => ReceiveLoopAsync(_socket, _cts.Token)!);
+                _ = Task.Run(() => ReceiveLoopAsync(_socket, _cts.Token));
                 // Send the stored name and an active session again on the new connection, but only
                 // if the socket is still open.
                 if (!string.IsNullOrWhiteSpace(_lastUsername) && _socket?.State == WebSocketState.Open)
